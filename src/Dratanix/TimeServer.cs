@@ -14,7 +14,7 @@ namespace Dratanix
             //Setting the Leap Indicator, Version Number and Mode values
             ntpData[0] = 0x1B; //LI = 0 (no warning), VN = 3 (IPv4 only), Mode = 3 (Client Mode)
 
-            var addresses = Dns.GetHostEntry("hora.roa.es").AddressList;
+            var addresses = Dns.GetHostEntry(Environment.GetEnvironmentVariable("HERMES_TIME_SERVER") ?? "hora.roa.es").AddressList;
 
             //The UDP port number assigned to NTP is 123
             var ipEndPoint = new IPEndPoint(addresses[0], 123);

@@ -1,6 +1,8 @@
+using System;
 using System.Security.AccessControl;
 using System.Windows.Forms;
 using Hermes.Ui;
+using Dratanix;
 
 
 namespace Hermes {
@@ -12,6 +14,14 @@ namespace Hermes {
         }
 
         static void Main(string[] args) {
+            CreateConsoleTracer();
+            if (args.Length == 2) {
+                UnPackUtil unPackUtil = new UnPackUtil(args[0], args[1]);
+                unPackUtil.UnPack();
+                Console.WriteLine("Start: " + unPackUtil.Start);
+                Console.WriteLine("End  : " + unPackUtil.End);
+                return;
+            }
             MainWindowCore c = new MainWindowCore();
             Application.Run(c.View);
         }
