@@ -73,7 +73,8 @@ namespace Hermes.Tests {
 
             view.BtExtract.PerformClick();
 
-            string examPath = Path.Combine(dir, "garca_ana-x1234567l");
+            string id = "garca_ana-x1234567l";
+            string examPath = Path.Combine(dir, id);
             Assert.Contains("García, Ana", File.ReadAllText(Path.Combine(examPath, "student_exam_data.txt")));
             Assert.Contains("NIF: X1234567L", File.ReadAllText(Path.Combine(examPath, "notas.txt")));
             ExamStatus saved = PersistentExamStatus.Load();
@@ -84,12 +85,12 @@ namespace Hermes.Tests {
             view.BtPackage.PerformClick();
 
             string unPackDir = Path.Combine(dir, "unpacked");
-            string output = RunHermes("\"" + Path.Combine(dir, "garca_ana-x1234567l.exz") + "\" \"" + unPackDir + "\"");
+            string output = RunHermes("\"" + Path.Combine(dir, id + ".exz") + "\" \"" + unPackDir + "\"");
             Assert.Contains("Start: " + saved.Start + "\n", output);
             string end = output.Substring(output.IndexOf("End  : ") + 7).Trim();
             Assert.Contains("\n" + end + " ExamPack creado.", view.EdStatusInfo.Text);
-            Assert.True(File.Exists(Path.Combine(unPackDir, "garca_ana-x1234567l", "nif_X1234567L_exam_info.txt")));
-            Assert.True(File.Exists(Path.Combine(unPackDir, "garca_ana-x1234567l", "notas.txt")));
+            Assert.True(File.Exists(Path.Combine(unPackDir, id, "nif_X1234567L_exam_info.txt")));
+            Assert.True(File.Exists(Path.Combine(unPackDir, id, "notas.txt")));
             view.Dispose();
             Directory.Delete(dir, true);
         }
