@@ -29,7 +29,8 @@ namespace Dratanix
 
         public void Create()
         {
-            var srcPath = Path.GetTempFileName() + ".zip";
+            var srcTmpPath = Path.GetTempFileName();
+            var srcPath = srcTmpPath + ".zip";
 
             ZipFile.CreateFromDirectory(InputPath, srcPath, CompressionLevel.Optimal, true, 
                 Encoding.UTF8);
@@ -37,7 +38,8 @@ namespace Dratanix
             AppendTimeStampToZip(srcPath);
             AppendInfoToZip(srcPath);
 
-            var dstPath = Path.GetTempFileName()+".exz";
+            var dstTmpPath = Path.GetTempFileName();
+            var dstPath = dstTmpPath + ".exz";
 
             using (var bw = new BinaryWriter(File.Open(dstPath, FileMode.CreateNew)))
             {
@@ -57,6 +59,8 @@ namespace Dratanix
             {
                 File.Delete(srcPath);
                 File.Delete(dstPath);
+                File.Delete(srcTmpPath);
+                File.Delete(dstTmpPath);
             }
             catch (IOException)
             {

@@ -34,6 +34,7 @@ namespace Dratanix
             File.WriteAllBytes(tmpPath, data);
 
             ZipFile.ExtractToDirectory(tmpPath, UnPackDir);
+            File.Delete(tmpPath);
 
             LoadTimeStampEgg();
 
