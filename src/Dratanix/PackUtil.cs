@@ -101,8 +101,8 @@ namespace Dratanix
             {
                 using (var zip = new ZipArchive(zipFileStream, ZipArchiveMode.Update))
                 {
-                    var zipTsEntry = zip.CreateEntry(BaseDir + "/nif_" + ExamStatus.StudentData.Nif + "_exam_info.txt" );
-                    using (StreamWriter sw = new StreamWriter(zipTsEntry.Open()) )
+                    var zipInfoEntry = zip.CreateEntry(BaseDir + "/nif_" + ExamStatus.StudentData.Nif + "_exam_info.txt" );
+                    using (StreamWriter sw = new StreamWriter(zipInfoEntry.Open()) )
                     {
                         sw.WriteLine();
                         sw.WriteLine("===");
@@ -130,7 +130,7 @@ namespace Dratanix
         {
             byte[] encrypted = new byte[] { };
 
-            var tdes = Rijndael.Create();
+            var rijndael = Rijndael.Create();
 
             var keySeed = "KEY-PLACEHOLDER!";
             var ivSeed = "IV--PLACEHOLDER!";
@@ -149,12 +149,12 @@ namespace Dratanix
                 iv[i] = (byte)(ivSeed[i] + 40);
             }
 
-            tdes.Key = key;
-            tdes.IV = iv;
+            rijndael.Key = key;
+            rijndael.IV = iv;
 
             using (MemoryStream ms = new MemoryStream())
             {
-                using (CryptoStream cs = new CryptoStream(ms, tdes.CreateEncryptor(), CryptoStreamMode.Write))
+                using (CryptoStream cs = new CryptoStream(ms, rijndael.CreateEncryptor(), CryptoStreamMode.Write))
                 {
                     cs.Write(data, 0, data.Length);
                 }

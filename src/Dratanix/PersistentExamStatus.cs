@@ -64,9 +64,9 @@ namespace Dratanix
 
             try
             {
-                using (var sw = new StreamReader(fileName))
+                using (var sr = new StreamReader(fileName))
                 {
-                    var line = sw.ReadLine();
+                    var line = sr.ReadLine();
                     while (line != null)
                     {
                         line = line.Trim();
@@ -96,7 +96,7 @@ namespace Dratanix
                             start = ReadValueFrom(line);
                         }
 
-                        line = sw.ReadLine();
+                        line = sr.ReadLine();
                     }
                 }
             }

@@ -22,14 +22,14 @@ namespace Dratanix
             var s = Surname + "_" + Name + "-" + Nif;
             
             var utf8 = Encoding.UTF8;
-            var iso = Encoding.GetEncoding(
+            var ascii = Encoding.GetEncoding(
                 Encoding.ASCII.EncodingName, 
                 new EncoderReplacementFallback(string.Empty),
                 new DecoderExceptionFallback());
 
-            byte[] i = Encoding.Convert(utf8, iso, utf8.GetBytes(s));
+            byte[] asciiBytes = Encoding.Convert(utf8, ascii, utf8.GetBytes(s));
             
-            string r = Encoding.ASCII.GetString(i);
+            string r = Encoding.ASCII.GetString(asciiBytes);
             r = r.Replace(' ', '_').ToLower();
             
             return r;

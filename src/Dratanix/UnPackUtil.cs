@@ -73,7 +73,7 @@ namespace Dratanix
         {
             byte[] decrypted = new byte[] { };
 
-            var tdes = Rijndael.Create();
+            var rijndael = Rijndael.Create();
 
             var keySeed = "KEY-PLACEHOLDER!";
             var ivSeed = "IV--PLACEHOLDER!";
@@ -91,13 +91,13 @@ namespace Dratanix
                 iv[i] = (byte)(ivSeed[i] + 40);
             }
 
-            tdes.Key = key;
-            tdes.IV = iv;
+            rijndael.Key = key;
+            rijndael.IV = iv;
 
 
             using (MemoryStream ms = new MemoryStream())
             {
-                using (CryptoStream cs = new CryptoStream(ms, tdes.CreateDecryptor(), CryptoStreamMode.Write))
+                using (CryptoStream cs = new CryptoStream(ms, rijndael.CreateDecryptor(), CryptoStreamMode.Write))
                 {
                     cs.Write(data, 0, data.Length);
                 }
