@@ -23,7 +23,7 @@ namespace Dratanix
             PackDirPath = packDirPath;
 
             BaseDir = examStatus.StudentData.GetId();
-            PackFilePath = Path.Combine(packDirPath, BaseDir) + ".exz";
+            PackFilePath = Path.Combine(packDirPath, BaseDir) + "." + PackCommon.FileExtension;
         }
        
 
@@ -39,12 +39,11 @@ namespace Dratanix
             AppendInfoToZip(srcPath);
 
             var dstTmpPath = Path.GetTempFileName();
-            var dstPath = dstTmpPath + ".exz";
+            var dstPath = dstTmpPath + "." + PackCommon.FileExtension;
 
             using (var bw = new BinaryWriter(File.Open(dstPath, FileMode.CreateNew)))
             {
-                bw.Write((byte)0xFE);
-                bw.Write((byte)0xCB);
+                bw.Write(PackCommon.Header);
 
                 byte[] fileContent = File.ReadAllBytes(srcPath);
                 bw.Write(fileContent);
@@ -74,7 +73,7 @@ namespace Dratanix
             {
                 using (var zip = new ZipArchive(zipFileStream, ZipArchiveMode.Update))
                 {
-                    var zipTsEntry = zip.CreateEntry("egg.ts");
+                    var zipTsEntry = zip.CreateEntry(PackCommon.TimeStampEggFile);
                     using (BinaryWriter bw = new BinaryWriter(zipTsEntry.Open()))
                     {
                         var start = EncodeDateTime(ExamStatus.Start);
@@ -101,7 +100,7 @@ namespace Dratanix
             {
                 using (var zip = new ZipArchive(zipFileStream, ZipArchiveMode.Update))
                 {
-                    var zipInfoEntry = zip.CreateEntry(BaseDir + "/nif_" + ExamStatus.StudentData.Nif + "_exam_info.txt" );
+                    var zipInfoEntry = zip.CreateEntry(BaseDir + "/nif_" + ExamStatus.StudentData.Nif + PackCommon.InfoFile);
                     using (StreamWriter sw = new StreamWriter(zipInfoEntry.Open()) )
                     {
                         sw.WriteLine();

@@ -25,11 +25,11 @@ namespace Dratanix
         {
             byte[] everything = File.ReadAllBytes(PathPackFile);
 
-            byte[] checksum = new byte[64];
-            Buffer.BlockCopy(everything, everything.Length - 64, checksum, 0, 64);
+            byte[] checksum = new byte[PackCommon.ChecksumSizeInBytes];
+            Buffer.BlockCopy(everything, everything.Length - PackCommon.ChecksumSizeInBytes, checksum, 0, PackCommon.ChecksumSizeInBytes);
 
             string tmpPath = Path.GetTempFileName();
-            byte[] data = new byte[everything.Length - 64 - PackCommon.Header.Length];
+            byte[] data = new byte[everything.Length - PackCommon.ChecksumSizeInBytes - PackCommon.Header.Length];
             Buffer.BlockCopy(everything, PackCommon.Header.Length, data, 0, data.Length);
             File.WriteAllBytes(tmpPath, data);
 
@@ -47,7 +47,7 @@ namespace Dratanix
 
         private void LoadTimeStampEgg()
         {
-            using (BinaryReader br = new BinaryReader(File.Open(Path.Combine(UnPackDir,"egg.ts"), FileMode.Open)))
+            using (BinaryReader br = new BinaryReader(File.Open(Path.Combine(UnPackDir, PackCommon.TimeStampEggFile), FileMode.Open)))
             {
                 int n = br.ReadByte();
                 byte[] start = new byte[n];
