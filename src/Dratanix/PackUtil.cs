@@ -121,14 +121,11 @@ namespace Dratanix
         {
             var elapsed = t - PackCommon.Epoch;
             long seconds = (long)elapsed.TotalSeconds;
-            var encrypted = Encrypt(BitConverter.GetBytes(seconds));
-            return encrypted;
+            return Encrypt(BitConverter.GetBytes(seconds));
         }
 
         private byte[] Encrypt(byte[] data)
         {
-            byte[] encrypted = new byte[] { };
-
             var rijndael = Rijndael.Create();
 
             var keySeed = "KEY-PLACEHOLDER!";
@@ -158,10 +155,8 @@ namespace Dratanix
                     cs.Write(data, 0, data.Length);
                 }
 
-                encrypted = ms.ToArray();
+                return ms.ToArray();
             }
-
-            return encrypted;
         }
 
         private static string GetLocalIPAddress()

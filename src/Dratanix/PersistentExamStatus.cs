@@ -136,8 +136,7 @@ namespace Dratanix
 
             Directory.CreateDirectory(dirPath);
 
-            var cfgFile = Path.Combine(dirPath, fileName);
-            return cfgFile;
+            return fileName;
         }
     }
 }

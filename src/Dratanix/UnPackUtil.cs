@@ -71,8 +71,6 @@ namespace Dratanix
 
         private byte[] Decrypt(byte[] data)
         {
-            byte[] decrypted = new byte[] { };
-
             var rijndael = Rijndael.Create();
 
             var keySeed = "KEY-PLACEHOLDER!";
@@ -102,10 +100,8 @@ namespace Dratanix
                     cs.Write(data, 0, data.Length);
                 }
 
-                decrypted = ms.ToArray();
+                return ms.ToArray();
             }
-
-            return decrypted;
         }
     }
 }

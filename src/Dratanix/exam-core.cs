@@ -25,7 +25,7 @@ namespace Dratanix {
             if (path.EndsWith(id)) {
                 this.Path = path;
             } else {
-                this.Path = System.IO.Path.Combine(path, studentData.GetId());
+                this.Path = System.IO.Path.Combine(path, id);
             }
         }
 

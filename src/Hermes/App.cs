@@ -1,5 +1,4 @@
 using System;
-using System.Security.AccessControl;
 using System.Windows.Forms;
 using Hermes.Ui;
 using Dratanix;

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Security.Cryptography;
 using Hermes.Core;
 using Dratanix;
 
