@@ -49,7 +49,7 @@ namespace Dratanix
             var milliseconds = (intPart * 1000ul) + (fractPart * 1000ul / 0x100000000ul);
 
             //**UTC** time
-            var networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((long)milliseconds);
+            var networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds(milliseconds);
 
             return networkDateTime.ToLocalTime();
         }
